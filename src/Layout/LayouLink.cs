@@ -1,0 +1,22 @@
+using System.Windows;
+using Welralix.Cayra.Model.MapData;
+
+namespace Welralix.Cayra.Layout
+{
+	internal class LayouLink
+	{
+		public readonly NodesRow From;
+		public readonly NodesRow To;
+		/// <summary>
+		/// Starts at zero; the layout code writes the value here.
+		/// </summary>
+		public Point Distance;
+
+		public LayouLink(NodesRow from, NodesRow to)
+		{
+			From = from;
+			To = to;
+			Distance = new Point(0, 0);
+		}
+	}
+}
