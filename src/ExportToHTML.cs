@@ -5,7 +5,7 @@ using Welralix.Cayra.Model;
 using System.IO;
 using System.Net;
 using System.Windows.Controls;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Model.Parameters;
 using Welralix.Cayra.Model.Styles;
 

@@ -5,7 +5,7 @@ using System.Windows.Input;
 using Welralix.Cayra.Model;
 using System.Windows.Media;
 using Welralix.Cayra.Layout;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Model.Styles;
 
 namespace Welralix.Cayra.Controls

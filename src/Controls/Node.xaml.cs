@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Welralix.Cayra.Layout;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Model.Parameters;
 using Welralix.Cayra.Model.Styles;
 using Welralix.Cayra.Data;

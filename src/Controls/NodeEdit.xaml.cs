@@ -14,10 +14,9 @@ using Colours = System.Windows.Media.Colors;
 
 using Windows = System.Windows.Forms;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Model.Parameters;
 using Welralix.Cayra.Model.Styles;
-using Welralix.Cayra.Model.Types;
 
 using Style = Welralix.Cayra.Model.Styles.Style;
 
@@ -262,6 +261,7 @@ namespace Welralix.Cayra.Controls
 					src = HTMLConverter.HtmlToXamlConverter.ConvertHtmlToXaml(note, false);
 					mem = new MemoryStream();
 					mem.Write(Encoding.Default.GetBytes(src), 0, src.Length);
+					mem.Position = 0;
 					textRange.Load(mem,DataFormats.Xaml);
 					// When the converted text holds replacement characters, the note is shown
 					// instead as the HTML with its tags removed.
@@ -278,6 +278,7 @@ namespace Welralix.Cayra.Controls
 				{
 					mem = new MemoryStream();
 					mem .Write(Encoding.Default.GetBytes(src), 0, src.Length);
+					mem.Position = 0;
 					textRange.Load(mem, DataFormats.Rtf);
 					return;
 				}

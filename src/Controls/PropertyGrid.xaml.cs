@@ -7,7 +7,7 @@ using Welralix.Cayra.Model.Parameters;
 using System.Windows.Controls.Primitives;
 using System;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Layout;
 
 using DatePicker=Welralix.Cayra.Controls.DateControls.DatePicker;

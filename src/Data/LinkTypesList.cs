@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Collections.ObjectModel;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 namespace Welralix.Cayra.Data
 {
 	internal class LinkTypesList : INodeList

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 
 namespace Welralix.Cayra.Data
 {

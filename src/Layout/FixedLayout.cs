@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Data;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 

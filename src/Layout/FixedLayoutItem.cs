@@ -48,12 +48,12 @@ namespace Welralix.Cayra.Layout
             if (paramPosX == null)
                 paramPosX = paramList.AddParameter(FixedLayoutItem.posParamX, ParamType.PT_STRING);
             else
-                center.X = (double)paramPosX.Value;
+                center.X = Convert.ToDouble(paramPosX.Value);
 
             if (paramPosY == null)
                 paramPosY = paramList.AddParameter(FixedLayoutItem.posParamY, ParamType.PT_STRING);
             else
-                center.Y = (double)paramPosY.Value;
+                center.Y = Convert.ToDouble(paramPosY.Value);
 
             MapManager.CurrentMap.ChangeNodeParameters(data.Id, paramList);
         }

@@ -1,6 +1,6 @@
 using System.Windows;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 
 namespace Welralix.Cayra.Layout
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,5 +1,5 @@
 using System.Windows;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 
 namespace Welralix.Cayra.Layout
 {

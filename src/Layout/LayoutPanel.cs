@@ -9,7 +9,7 @@ using System.Windows.Shapes;
 using System.Windows.Data;
 using System.Windows.Threading;
 using Welralix.Cayra.Model;
-using Welralix.Cayra.Model.MapData;
+using static Welralix.Cayra.Model.MapData;
 using Welralix.Cayra.Model.Parameters;
 using Welralix.Cayra.Model.Styles;
 using Welralix.Cayra.Controls;
