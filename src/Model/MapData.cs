@@ -88,6 +88,7 @@ namespace Welralix.Cayra.Model
 		{
 			private ParametersList paramList;
 			private string paramText;
+			private string id;
 
 			internal NodesRow(DataRowBuilder builder) : base(builder)
 			{
@@ -95,7 +96,19 @@ namespace Welralix.Cayra.Model
 
 			private MapData Data { get { return (MapData) Table.DataSet; } }
 
-			public string Id { get { return (string) this["Id"]; } }
+			/// <summary>
+			/// Still readable once the row was removed from its table.
+			/// </summary>
+			public string Id
+			{
+				get
+				{
+					if (IsInTable)
+						id = (string) this["Id"];
+					return id;
+				}
+			}
+
 			public string Name { get { return (string) Get(this, "Name"); } }
 			public string Space { get { return (string) Get(this, "Space"); } }
 			public string Type { get { return (string) Get(this, "Type"); } }
