@@ -39,7 +39,15 @@ namespace HTMLConverter
 					xaml.Append("<Run");
 					if (bold > 0) xaml.Append(" FontWeight=\"Bold\"");
 					if (italic > 0) xaml.Append(" FontStyle=\"Italic\"");
-					xaml.Append(">").Append(SecurityElement.Escape(text)).Append("</Run>");
+					xaml.Append(">");
+					// Characters outside ASCII go as character references, so the text survives
+					// whatever encoding the caller writes the XAML in.
+					foreach (char c in SecurityElement.Escape(text))
+					{
+						if (c < 128) xaml.Append(c);
+						else xaml.Append("&#").Append((int) c).Append(';');
+					}
+					xaml.Append("</Run>");
 					continue;
 				}
 
@@ -66,7 +74,7 @@ namespace HTMLConverter
 						inParagraph = false;
 						if (tag == "li" && !end)
 						{
-							xaml.Append("<Paragraph><Run>\u2022 </Run>");
+							xaml.Append("<Paragraph><Run>&#8226; </Run>");
 							inParagraph = true;
 						}
 						break;

@@ -7,7 +7,8 @@ using System.Xml.Linq;
 namespace Welralix.Cayra.Model.Parameters
 {
 	/// <summary>
-	/// Types of node parameters. String and PT_STRING ask for a Text parameter.
+	/// Types of node parameters. String and PT_STRING ask for a Text parameter that the program
+	/// keeps for itself (layout, scroll offset, positions): it starts hidden from the node's card.
 	/// </summary>
 	public enum ParamType { Text, Int, Bool, Date, Double, ItemLink, String, PT_STRING }
 
@@ -232,7 +233,11 @@ namespace Welralix.Cayra.Model.Parameters
 				case ParamType.Date: return new DateParam(name);
 				case ParamType.Double: return new DoubleParam(name);
 				case ParamType.ItemLink: return new ItemLinkParam(name);
-				default: return new TextParam(name);
+				case ParamType.Text: return new TextParam(name);
+				default:
+					TextParam hidden = new TextParam(name);
+					hidden.Visible = false;
+					return hidden;
 			}
 		}
 

@@ -117,6 +117,7 @@ namespace Welralix.Cayra.Tests
 			NodesRow main = map.GetNodeById("$MAIN");
 			IParam layout = main.NodeParamList.AddParameter("LayoutType", ParamType.String);
 			Assert.Same(layout, main.NodeParamList.GetParamByName("LayoutType"));
+			Assert.False(layout.Visible);
 			map.ChangeNodeParameters("$MAIN");
 			Assert.Same(layout, main.NodeParamList.GetParamByName("LayoutType"));
 			Assert.False(map.CanUndo());
