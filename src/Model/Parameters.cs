@@ -106,15 +106,10 @@ namespace Welralix.Cayra.Model.Parameters
 	/// <summary>
 	/// Holds the id of another node as text.
 	/// </summary>
-	public class ItemLinkParam : Param
+	public class ItemLinkParam : TextParam
 	{
-		public ItemLinkParam(string name) : base(name, string.Empty) { }
+		public ItemLinkParam(string name) : base(name) { }
 		public override ParamType Type { get { return ParamType.ItemLink; } }
-		protected override bool TryParse(string text, IFormatProvider culture, out object result)
-		{
-			result = text;
-			return true;
-		}
 	}
 
 	public class IntParam : Param
