@@ -183,10 +183,11 @@ namespace Welralix.Cayra.Model
 			NodesRow node = GetNodeById(id);
 			if (node == null)
 				return;
-			foreach (LinksRow link in node.GetLinksRowsByFromLinks())
-				data.Links.Rows.Remove(link);
-			foreach (LinksRow link in node.GetLinksRowsByToLinks())
-				data.Links.Rows.Remove(link);
+			List<LinksRow> links = new List<LinksRow>(node.GetLinksRowsByFromLinks());
+			links.AddRange(node.GetLinksRowsByToLinks());
+			foreach (LinksRow link in links)
+				if (link.RowState != DataRowState.Detached)
+					data.Links.Rows.Remove(link);
 			foreach (LinksRow link in data.Links.Rows)
 				if (link.Type == id)
 					Set(link, "Type", EmptyLinkTypeId);

@@ -55,6 +55,7 @@ namespace Welralix.Cayra.Tests
 		public void DeleteNodeRemovesItsLinksAndLeavesMandatoryNodes()
 		{
 			NodesRow node = Add("$MAIN");
+			MapUtils.AddLink(node.Id, node.Id, null);
 			MapUtils.DeleteNode(node.Id);
 			Assert.Null(map.GetNodeById(node.Id));
 			Assert.False(node.IsInTable);
