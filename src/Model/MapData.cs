@@ -132,7 +132,7 @@ namespace Welralix.Cayra.Model
 			/// </summary>
 			public bool IsInTable { get { return RowState != DataRowState.Detached && RowState != DataRowState.Deleted; } }
 
-			public NodesRow SpaceNode { get { return Data.Nodes.FindById(Space); } }
+			internal NodesRow SpaceNode { get { return Data.Nodes.FindById(Space); } }
 			public NodesRow TypeNode { get { return Data.Nodes.FindById(Type); } }
 			public string SpaceName { get { return SpaceNode == null ? null : SpaceNode.Name; } }
 			public string TypeName { get { return TypeNode == null ? null : TypeNode.Name; } }
