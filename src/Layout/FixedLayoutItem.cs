@@ -39,7 +39,9 @@ namespace Welralix.Cayra.Layout
             paramPosX = paramList.GetParamByName(FixedLayoutItem.posParamX);
             paramPosY = paramList.GetParamByName(FixedLayoutItem.posParamY);
 
-            // The centre counts as set only when both parameters already exist.
+            // The centre counts as set only when both parameters already exist. An item that has
+            // a centre but whose parameters are gone writes that centre back below.
+            Boolean lost = !isCenterNull && (paramPosX == null || paramPosY == null);
             if (paramPosX != null && paramPosY != null)
                 isCenterNull = false;
 
@@ -54,6 +56,12 @@ namespace Welralix.Cayra.Layout
                 paramPosY = paramList.AddParameter(FixedLayoutItem.posParamY, ParamType.PT_STRING);
             else
                 center.Y = Convert.ToDouble(paramPosY.Value);
+
+            if (lost)
+            {
+                paramPosX.ChangeValue(center.X.ToString());
+                paramPosY.ChangeValue(center.Y.ToString());
+            }
 
             MapManager.CurrentMap.ChangeNodeParameters(data.Id, paramList);
         }

@@ -803,6 +803,8 @@ namespace Welralix.Cayra.Layout
             {
                 scrollOffset = new Point();
             }
+            // Stored outside a step, so undo keeps them and the map stays unchanged.
+            map.ChangeNodeParameters("$MAIN");
         }
         internal void SaveParameters(Map map)
         {

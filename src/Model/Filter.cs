@@ -108,14 +108,17 @@ namespace Welralix.Cayra.Model
 			return new Filter(null, null, null, spaces, null);
 		}
 
+		/// <summary>
+		/// The type and link-type filters leave out the nodes of the system spaces too.
+		/// </summary>
 		public static Filter GetTypeFilter(FilterItem types)
 		{
-			return new Filter(null, null, types, null, null);
+			return new Filter(null, null, types, new FilterItem(Map.SystemSpacesIds, false), null);
 		}
 
 		public static Filter GetLinkTypeFilter(FilterItem linkTypes)
 		{
-			return new Filter(null, null, null, null, linkTypes);
+			return new Filter(null, null, null, new FilterItem(Map.SystemSpacesIds, false), linkTypes);
 		}
 	}
 

@@ -567,7 +567,7 @@ namespace Welralix.Cayra.Model
 		public Selection Undo()
 		{
 			Step step = steps[--done];
-			Restore(step.Old);
+			Restore(step.New, step.Old);
 			return step.Before;
 		}
 
@@ -577,18 +577,19 @@ namespace Welralix.Cayra.Model
 		public Selection Redo()
 		{
 			Step step = steps[done++];
-			Restore(step.New);
+			Restore(step.Old, step.New);
 			return step.After;
 		}
 
 		/// <summary>
-		/// Rows that exist before and after keep their objects: their values are restored in
-		/// place.
+		/// Puts back only what the step changed: the rows it added or removed and, in rows both
+		/// snapshots hold, the cells that differ between them. Values written outside steps, such
+		/// as the layouts' positions, stay. Rows that exist before and after keep their objects.
 		/// </summary>
-		private void Restore(Snapshot snapshot)
+		private void Restore(Snapshot from, Snapshot to)
 		{
-			Restore(data.Links, snapshot.Links);
-			Restore(data.Nodes, snapshot.Nodes);
+			Restore(data.Links, from.Links, to.Links);
+			Restore(data.Nodes, from.Nodes, to.Nodes);
 			isChanged = true;
 			List<string> ids = new List<string>();
 			foreach (NodesRow node in data.Nodes.Rows)
@@ -596,21 +597,31 @@ namespace Welralix.Cayra.Model
 			OnDataChanged(new ChangeEventArgs(Change.MapData, ids.ToArray()));
 		}
 
-		private static void Restore(DataTable table, List<object[]> rows)
+		private static void Restore(DataTable table, List<object[]> from, List<object[]> to)
 		{
-			HashSet<object> ids = new HashSet<object>();
-			foreach (object[] values in rows)
-				ids.Add(values[0]);
-			for (int i = table.Rows.Count - 1; i >= 0; i--)
-				if (!ids.Contains(table.Rows[i][0]))
-					table.Rows.RemoveAt(i);
-			foreach (object[] values in rows)
+			Dictionary<object, object[]> left = new Dictionary<object, object[]>();
+			foreach (object[] values in from)
+				left[values[0]] = values;
+			foreach (object[] values in to)
 			{
 				DataRow row = table.Rows.Find(values[0]);
-				if (row == null)
-					table.Rows.Add(values);
-				else if (!Same(row.ItemArray, values))
-					row.ItemArray = values;
+				object[] was;
+				if (!left.TryGetValue(values[0], out was))
+				{
+					if (row == null)
+						table.Rows.Add(values);
+					continue;
+				}
+				left.Remove(values[0]);
+				for (int i = 0; row != null && i < values.Length; i++)
+					if (!Equals(was[i], values[i]))
+						row[i] = values[i];
+			}
+			foreach (object id in left.Keys)
+			{
+				DataRow row = table.Rows.Find(id);
+				if (row != null)
+					table.Rows.Remove(row);
 			}
 		}
 

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.IO.Packaging;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
+using Welralix.Cayra.Data;
 using Welralix.Cayra.Model;
 using Welralix.Cayra.Model.Parameters;
 using Xunit;
@@ -85,8 +86,9 @@ namespace Welralix.Cayra.Tests
 			Assert.Equal(12.0, tickets.NodeParamList.GetParamByName("Price").Value);
 			Assert.Equal(new byte[] { 9, 8, 7 }, Bytes(opened.GetNodeResourceStream(tickets.Id)));
 			Assert.Equal(new byte[] { 5 }, tickets.Icons[0].Image);
-			Assert.Equal(tickets.Id, opened.GetBookmarkSelection(opened.GetResultSetByFilter(
-				Filter.GetTypeFilter(new FilterItem("$BOOKMARK"))).Nodes[0].Id)[0]);
+			BookmarksList bookmarks = new BookmarksList(opened);
+			bookmarks.Refresh();
+			Assert.Equal(tickets.Id, opened.GetBookmarkSelection(bookmarks.Items[0].Id)[0]);
 			Assert.False(opened.IsChanged);
 
 			string image = (string) tickets["BodyPath"];

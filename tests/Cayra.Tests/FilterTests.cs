@@ -74,6 +74,10 @@ namespace Welralix.Cayra.Tests
 			Assert.Equal(new[] { "Big Idea" }, Names(map.GetResultSetByFilter(Filter.GetTypeFilter(new FilterItem(new List<string> { idea.Type }))).Nodes));
 			string depends = idea.GetLinksRowsByFromLinks()[0].Type;
 			Assert.Equal(new[] { "Big Idea", "Task list" }, Names(map.GetResultSetByFilter(Filter.GetLinkTypeFilter(new FilterItem(depends))).Nodes));
+			// System nodes have no type, and an imported map links its icon nodes with no type.
+			Assert.Equal(new[] { "New map", "Task list", "Loose note" }, Names(map.GetResultSetByFilter(Filter.GetTypeFilter(new FilterItem("$EMPTY_NODE_TYPE"))).Nodes));
+			map.AddLink("$ICON", "$BOOKMARK");
+			Assert.Equal(new[] { "New map", "Big Idea" }, Names(map.GetResultSetByFilter(Filter.GetLinkTypeFilter(new FilterItem("$EMPTY_LINK_TYPE"))).Nodes));
 		}
 
 		[Fact]

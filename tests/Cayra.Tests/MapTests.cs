@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Welralix.Cayra.Model;
+using Welralix.Cayra.Model.Parameters;
 using Xunit;
 using static Welralix.Cayra.Model.MapData;
 
@@ -210,6 +211,23 @@ namespace Welralix.Cayra.Tests
 			map.ChangeNodeNote(node.Id, "new branch");
 			map.Commit();
 			Assert.False(map.CanRedo());
+		}
+
+		[Fact]
+		public void UndoAndRedoKeepParametersWrittenOutsideSteps()
+		{
+			NodesRow other = Add("$MAIN");
+			NodesRow child = Add("$MAIN");
+			ParametersList list = other.NodeParamList;
+			list.AddParameter("PositionX", ParamType.PT_STRING).ChangeValue("12");
+			map.ChangeNodeParameters(other.Id, list);
+
+			map.Undo();
+			Assert.Null(map.GetNodeById(child.Id));
+			Assert.Equal("12", other.NodeParamList.GetParamByName("PositionX").Value);
+			map.Redo();
+			Assert.NotNull(map.GetNodeById(child.Id));
+			Assert.Equal("12", other.NodeParamList.GetParamByName("PositionX").Value);
 		}
 
 		[Fact]
