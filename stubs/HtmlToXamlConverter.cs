@@ -18,7 +18,8 @@ namespace HTMLConverter
 		public static string ConvertHtmlToXaml(string htmlString, bool asFlowDocument)
 		{
 			string root = asFlowDocument ? "FlowDocument" : "Section";
-			StringBuilder xaml = new StringBuilder("<" + root + " xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">");
+			// White space is kept, so the spaces around bold and italic runs stay.
+			StringBuilder xaml = new StringBuilder("<" + root + " xml:space=\"preserve\" xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">");
 			bool inParagraph = false;
 			int bold = 0, italic = 0, hidden = 0;
 

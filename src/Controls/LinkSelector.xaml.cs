@@ -107,8 +107,12 @@ namespace Welralix.Cayra.Controls
 
 		private void LinkSelector_PreviewMouseUp(object sender, MouseButtonEventArgs e)
 		{
+			// Tunnels before ExistingTypes_PreviewMouseUp, which still needs the type clicked.
+			string type = linkLine.Text;
 			((FrameworkElement)e.OriginalSource).DataContext = srcNode;
 			window_MouseLeftButtonUp(sender, e);
+			if (ExistingTypes.IsMouseOver)
+				linkLine.Text = type;
 		}
 
 		private void NewTypeGo_PreviewMouseDown(object sender, MouseButtonEventArgs e)
