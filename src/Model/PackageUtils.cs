@@ -10,10 +10,7 @@ namespace Welralix.Cayra.Model
 		/// </summary>
 		public static void CopyStream(Stream from, Stream to)
 		{
-			byte[] buffer = new byte[81920];
-			int count;
-			while ((count = from.Read(buffer, 0, buffer.Length)) > 0)
-				to.Write(buffer, 0, count);
+			from.CopyTo(to);
 		}
 	}
 
