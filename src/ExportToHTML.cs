@@ -64,7 +64,7 @@ namespace Welralix.Cayra
             richTextBox.SelectAll();
 
             MemoryStream ms = new MemoryStream();
-            ms.Write(Encoding.Default.GetBytes(rtf), 0, rtf.Length);
+            ms.Write(Encoding.Default.GetBytes(rtf), 0, Encoding.Default.GetByteCount(rtf));
             ms.Position = 0;
             richTextBox.Selection.Load(ms, System.Windows.DataFormats.Rtf);
             return richTextBox.Selection.Text;
@@ -158,9 +158,9 @@ namespace Welralix.Cayra
             if (File.Exists(resFileName))
                 return;
 
-            FileStream stream = new FileStream(resFileName, FileMode.OpenOrCreate);
-            PackageUtils.CopyStream(map.GetNodeResourceStream(node.Id), stream);
-            stream.Close();
+            using (Stream resource = map.GetNodeResourceStream(node.Id))
+            using (FileStream stream = new FileStream(resFileName, FileMode.OpenOrCreate))
+                PackageUtils.CopyStream(resource, stream);
         }
     }
 }

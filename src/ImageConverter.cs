@@ -29,8 +29,10 @@ namespace Welralix.Cayra
                     System.Drawing.Image img = System.Drawing.Image.FromStream((Stream)value);
                     MemoryStream stream = new MemoryStream();
                     // Re-encodes the image as PNG into memory, so the bitmap is decoded from a
-                    // known format.
+                    // known format; the stream is rewound so the decoder reads it from the start.
                     img.Save(stream, ImageFormat.Png);
+                    img.Dispose();
+                    stream.Position = 0;
 
                     image.SourceRect = new System.Windows.Int32Rect(0, 0, 100, 100);
                     image.BeginInit();

@@ -229,7 +229,7 @@ namespace Welralix.Cayra
 		{
 			// Focus moves to the diagram before the save prompt appears.
 			ItemsCanvas.Focus();
-			// Only a Cancel answer in CancelContinue keeps the window open.
+			// Only a Cancel answer, or a save that did not go through, keeps the window open.
 			e.Cancel = CancelContinue();
 		}
 
@@ -244,7 +244,8 @@ namespace Welralix.Cayra
 
 		/// <summary>
 		/// Returns true only when the user cancels. A null map or an unchanged map continues
-		/// without a prompt. Yes saves first, and a map without a Url goes through Save As.
+		/// without a prompt. Yes saves first, and a map without a Url goes through Save As; a save
+		/// that is cancelled or fails leaves the map changed and cancels too.
 		/// </summary>
 		private bool CancelContinue()
 		{
@@ -264,7 +265,7 @@ namespace Welralix.Cayra
 
 				case MessageBoxResult.Yes:
 					SaveCommandHandler( null, null );
-					return false;
+					return MapManager.CurrentMap.IsChanged;
 
 				case MessageBoxResult.No:
 					return false;
@@ -916,8 +917,12 @@ namespace Welralix.Cayra
 		{
 			StringBuilder text = new StringBuilder();
 
+			// Ids that no longer name a node are skipped, as GetDataSetBySelection skips them.
 			foreach ( string id in MapManager.CurrentMap.NavigationHistory.GetCurrent() )
-				text.AppendLine( MapManager.CurrentMap.GetNodeById( id ).ToString() );
+			{
+				MapData.NodesRow node = MapManager.CurrentMap.GetNodeById( id );
+				if ( node != null ) text.AppendLine( node.ToString() );
+			}
 
 			return text.ToString();
 		}
