@@ -44,15 +44,15 @@ namespace Welralix.Cayra.Layout
 
 			var contentCenter = new Point();
 
-			// Uses the center of the visible viewport when the canvas is larger than it, so the
-			// pinned node lands on screen rather than in the middle of a scrolled-away area.
+			// Uses the center of the visible viewport, scroll offset included, when the canvas is
+			// larger than it, so the pinned node lands on screen rather than in a scrolled-away area.
 			if (canvas.ActualWidth > window.DiagramScroll.ViewportWidth)
-				contentCenter.X = window.DiagramScroll.ViewportWidth/2;
+				contentCenter.X = window.DiagramScroll.HorizontalOffset + window.DiagramScroll.ViewportWidth/2;
 			else
 				contentCenter.X = canvas.ActualWidth/2;
 
 			if (canvas.ActualHeight > window.DiagramScroll.ViewportHeight)
-				contentCenter.Y = window.DiagramScroll.ViewportHeight/2;
+				contentCenter.Y = window.DiagramScroll.VerticalOffset + window.DiagramScroll.ViewportHeight/2;
 			else
 				contentCenter.Y = canvas.ActualHeight/2;
 
@@ -140,11 +140,12 @@ namespace Welralix.Cayra.Layout
 			{
 				MapData.NodesRow node = rowData;
 				// Rows deleted from their table (IsInTable false) are removed even if still passed
-				// in.
+				// in, and taken out of the items so that they are not laid out again.
 				if (!node.IsInTable || !items.Contains(node))
 				{
 					canvas.Children.Remove(nodes[node].Element);
 					nodes.Remove(node);
+					items.Remove(node);
 				}
 			}
 		}
@@ -211,8 +212,9 @@ namespace Welralix.Cayra.Layout
 
 		private void ReduceLinksCrossing()
 		{
-            // For each node, tries 10 random positions within 300 in each axis and moves toward
-            // the one with fewest crossings, capped at 300 per axis by ChangeNodeCenter.
+            // For each node but the pinned one, tries 10 random positions within 300 in each axis
+            // and moves toward the one with fewest crossings, capped at 300 per axis by
+            // ChangeNodeCenter.
             foreach (MapData.NodesRow cursivenode in nodes.Keys)
 			{
                 Point center = nodes[cursivenode].GetCenter();
@@ -229,7 +231,7 @@ namespace Welralix.Cayra.Layout
 						bestPostion = point;
 					}
 				}
-				if (bestPostion != center)
+				if (bestPostion != center && !IsFixed(cursivenode))
 				{
                     ChangeNodeCenter(nodes[cursivenode], bestPostion.X - center.X, bestPostion.Y - center.Y, 300);
 				}

@@ -430,10 +430,12 @@ namespace Welralix.Cayra.Layout
                     FocusItem(null);
                     break;
                 case Key.Insert:
-                    if (Keyboard.Modifiers == (ModifierKeys.Alt | ModifierKeys.Control))
+                    if (Keyboard.Modifiers == (ModifierKeys.Alt | ModifierKeys.Control)
+                        && MapManager.CurrentMap.NavigationHistory.GetCurrent().Count > 0)
                     {
                         // Ctrl+Alt+Insert adds the new node under the last entry of Parents() of
-                        // the first selected node. Nothing is added when that node has no parents.
+                        // the first selected node. Nothing is added when nothing is selected or
+                        // that node has no parents.
                         string nodeId = MapManager.CurrentMap.NavigationHistory.GetCurrent()[0];
                         NodesRow node = MapManager.CurrentMap.GetNodeById(nodeId);
                         NodesRow[] parents = node.Parents();
@@ -515,11 +517,15 @@ namespace Welralix.Cayra.Layout
             else//если перемещения не было
             {
                 // Moving past the double-click size since mouse-down counts as a plain click. The
-                // selection is applied at once and any pending double-click wait is cancelled.
+                // selection is applied at once and any pending double-click wait is cancelled, so
+                // this release starts a new first click.
                 if (!MapUtils.IsInDoubleClickSize(e.GetPosition(this), startPos))
                 {
                     SingleClick();
                     doubleClickTimer.Stop();
+                    isFirstClick = true;
+                    isDoubleClick = false;
+                    milliseconds = 0;
                 }
                 if (isFirstClick)//если это первый клик 
                 {
