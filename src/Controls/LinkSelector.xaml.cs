@@ -323,11 +323,13 @@ namespace Welralix.Cayra.Controls
 
 		public void Init(ILayoutItem[] nodes)
 		{
-			// Handlers add to each element once per call, so calling Init again on the same
-			// elements makes them fire more than once.
+			// Handlers are taken off before they are added, so calling Init again on the same
+			// elements leaves each of them one handler.
 			foreach (ILayoutItem item in nodes)
 			{
+				item.Element.MouseEnter -= new MouseEventHandler(item_MouseEnter);
 				item.Element.MouseEnter += new MouseEventHandler(item_MouseEnter);
+				item.Element.MouseLeave -= new MouseEventHandler(item_MouseLeave);
 				item.Element.MouseLeave += new MouseEventHandler(item_MouseLeave);
 			}
 
@@ -338,7 +340,9 @@ namespace Welralix.Cayra.Controls
 		void item_MouseLeave(object sender, MouseEventArgs e)
 		{
 			leaveTimer.Interval = 1000;
-			// This adds another Tick handler every time the mouse leaves a node.
+			// The handler is taken off first, so the timer keeps one Tick handler however often the
+			// mouse leaves a node.
+			leaveTimer.Tick -= new EventHandler(leaveTimer_Tick);
 			leaveTimer.Tick += new EventHandler(leaveTimer_Tick);
 			leaveTimer.Start();
 		}

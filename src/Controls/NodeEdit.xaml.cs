@@ -260,7 +260,7 @@ namespace Welralix.Cayra.Controls
 				{
 					src = HTMLConverter.HtmlToXamlConverter.ConvertHtmlToXaml(note, false);
 					mem = new MemoryStream();
-					mem.Write(Encoding.Default.GetBytes(src), 0, src.Length);
+					mem.Write(Encoding.Default.GetBytes(src), 0, Encoding.Default.GetByteCount(src));
 					mem.Position = 0;
 					textRange.Load(mem,DataFormats.Xaml);
 					// When the converted text holds replacement characters, the note is shown
@@ -277,7 +277,7 @@ namespace Welralix.Cayra.Controls
 				if (src.Substring(0, 5) == "{\\rtf")
 				{
 					mem = new MemoryStream();
-					mem .Write(Encoding.Default.GetBytes(src), 0, src.Length);
+					mem .Write(Encoding.Default.GetBytes(src), 0, Encoding.Default.GetByteCount(src));
 					mem.Position = 0;
 					textRange.Load(mem, DataFormats.Rtf);
 					return;
@@ -621,8 +621,9 @@ namespace Welralix.Cayra.Controls
 				if (dlg.ShowDialog() == Windows.DialogResult.OK)
 				{
 					// The stream is disposed even when the map rejects the resource. The change is
-					// committed before that disposal.
-					var stream = File.Open(dlg.FileName, FileMode.Open);
+					// committed before that disposal. The file is only read, so a read-only file or
+					// one another program has open can be set too.
+					var stream = File.Open(dlg.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 					try
 					{
 						Map map = MapManager.CurrentMap;

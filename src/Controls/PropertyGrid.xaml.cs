@@ -436,8 +436,8 @@ namespace Welralix.Cayra.Controls
         }
 
         /// <summary>
-        /// A clash is reported only if an existing row's name box shows the same text. That box is
-        /// highlighted together with the edited control.
+        /// A clash with a shown row highlights that row's name box together with the edited control;
+        /// a clash with a hidden parameter, which has no row, highlights the edited control alone.
         /// </summary>
         private bool CheckParameterName(string name, Control elem)
         {
@@ -449,6 +449,8 @@ namespace Welralix.Cayra.Controls
                         ErrorSignal("Parameter with such name already exists", elem, now2 as Control);
                         return false;
                     }
+                ErrorSignal("Parameter with such name already exists", elem);
+                return false;
             }
             return true;
         }
