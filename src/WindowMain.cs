@@ -320,6 +320,11 @@ namespace Welralix.Cayra
 				{
 					MessageBox.Show( ex.Message );
 				}
+				catch ( IOException ex )
+				{
+					// A recent file that was moved, deleted or is locked.
+					MessageBox.Show( ex.Message );
+				}
 			}
 
 			if ( map != null )

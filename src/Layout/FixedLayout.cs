@@ -328,6 +328,9 @@ namespace Welralix.Cayra.Layout
             CleanUpNodes();
             foreach (NodesRow row in nodesList)
             {
+                // A deleted row still passed in is not added again.
+                if (!row.IsInTable)
+                    continue;
                 Binding binding = new Binding();
                 binding.Source = row;
                 if (!nodes.ContainsKey(row))

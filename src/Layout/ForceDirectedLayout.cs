@@ -61,6 +61,9 @@ namespace Welralix.Cayra.Layout
 			CleanUpNodes(it);
 			foreach (var item in it)
 			{
+				// A deleted row still passed in is not laid out again.
+				if (!item.IsInTable)
+					continue;
 				if (!nodes.ContainsKey(item))
 				{
 					ForcedLayoutItem layoutItem = new ForcedLayoutItem(item);
@@ -140,12 +143,11 @@ namespace Welralix.Cayra.Layout
 			{
 				MapData.NodesRow node = rowData;
 				// Rows deleted from their table (IsInTable false) are removed even if still passed
-				// in, and taken out of the items so that they are not laid out again.
+				// in.
 				if (!node.IsInTable || !items.Contains(node))
 				{
 					canvas.Children.Remove(nodes[node].Element);
 					nodes.Remove(node);
-					items.Remove(node);
 				}
 			}
 		}
