@@ -181,8 +181,9 @@ namespace Welralix.Cayra
 				MRUListMenu.IsOpen = true;
 			}
 
-			// A new 15-second timer is made on every call; its tick closes the menu only while the
-			// pointer is directly over it.
+			// A new 15-second timer replaces the last one, which is stopped; its tick closes the menu
+			// only while the pointer is directly over it.
+			if ( timer != null ) timer.Stop();
 			timer = new DispatcherTimer();
 			timer.Interval = new TimeSpan( 0, 0, 15 );
 			timer.IsEnabled = true;
@@ -1159,6 +1160,7 @@ namespace Welralix.Cayra
 			else if ( source.DataContext is Model.Styles.Icon )
 			{
 				RemoveIconMI.Visibility = Visibility.Visible;
+				RemoveAllIconsMI.IsEnabled = true;
 				RemoveAllIconsMI.Visibility = Visibility.Visible;
 			}
 			else if ( LastSelectedLink != null )

@@ -108,9 +108,15 @@ namespace Welralix.Cayra.Controls
 		private void LinkSelector_PreviewMouseUp(object sender, MouseButtonEventArgs e)
 		{
 			// Tunnels before ExistingTypes_PreviewMouseUp, which still needs the type clicked.
+			// The released-on element lends its data context to the source node for the drop, and
+			// gets its own back after it, so its bindings stay.
 			string type = linkLine.Text;
-			((FrameworkElement)e.OriginalSource).DataContext = srcNode;
+			FrameworkElement source = (FrameworkElement)e.OriginalSource;
+			object context = source.ReadLocalValue(DataContextProperty);
+			source.DataContext = srcNode;
 			window_MouseLeftButtonUp(sender, e);
+			if (context == DependencyProperty.UnsetValue) source.ClearValue(DataContextProperty);
+			else source.DataContext = context;
 			if (ExistingTypes.IsMouseOver)
 				linkLine.Text = type;
 		}
@@ -270,13 +276,13 @@ namespace Welralix.Cayra.Controls
 				if (!MapUtils.IsInDoubleClickSize(startPos, e.GetPosition(window)))
 					HideSelector();
 
-				Point pos = e.GetPosition(this);
+				Point pos = e.GetPosition(linkLine);
 
 				if (srcNode != null)
 				{
-					// The end point sits 1 unit short of the pointer toward the line's origin, so
+					// The end point sits 1 unit short of the pointer toward the line's start, so
 					// the line is not hit-tested as the drop target.
-					Point orig = new Point(0, 0);
+					Point orig = linkLine.From;
 					//correction point for gradients
 					if (pos.X < orig.X)
 						orig.X = e.GetPosition(linkLine).X + 1;
