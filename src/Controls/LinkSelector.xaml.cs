@@ -285,14 +285,14 @@ namespace Welralix.Cayra.Controls
 					Point orig = linkLine.From;
 					//correction point for gradients
 					if (pos.X < orig.X)
-						orig.X = e.GetPosition(linkLine).X + 1;
+						orig.X = pos.X + 1;
 					else
-						orig.X = e.GetPosition(linkLine).X - 1;
+						orig.X = pos.X - 1;
 
 					if (pos.Y < orig.Y)
-						orig.Y = e.GetPosition(linkLine).Y + 1;
+						orig.Y = pos.Y + 1;
 					else
-						orig.Y = e.GetPosition(linkLine).Y - 1;
+						orig.Y = pos.Y - 1;
 					linkLine.To = orig;
 				}
 			}
