@@ -70,19 +70,19 @@ namespace Welralix.Cayra.Controls
 		public Point From
 		{
 			get { return from; }
-			set { from = value; DrowArrow(); }
+			set { from = value; DrawArrow(); }
 		}
 
 		public Point To
 		{
 			get { return to; }
-			set { to = value; DrowArrow(); }
+			set { to = value; DrawArrow(); }
 		}
 
 		public Color Color
 		{
 			get { return color; }
-			set { color = value; DrowArrow(); }
+			set { color = value; DrawArrow(); }
 		}
 
 		/// <summary>
@@ -119,14 +119,14 @@ namespace Welralix.Cayra.Controls
 			Thickness toMargin = (Thickness) GetValue(ToThicknessProperty);
 			from = new Point(fromMargin.Left + fromElement.ActualWidth / 2, fromMargin.Top + fromElement.ActualHeight / 2);
 			to = new Point(toMargin.Left + toElement.ActualWidth / 2, toMargin.Top + toElement.ActualHeight / 2);
-			DrowArrow();
+			DrawArrow();
 		}
 
 		/// <summary>
 		/// Draws the line, the arrow head at the edge of the target card (at To for the drag line)
 		/// and the type text at the middle.
 		/// </summary>
-		public void DrowArrow()
+		public void DrawArrow()
 		{
 			bool gradient = fromColor != default(Color) || toColor != default(Color);
 			line.X1 = from.X;

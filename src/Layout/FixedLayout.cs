@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using System.Windows.Data;
 using Welralix.Cayra.Model;
 using static Welralix.Cayra.Model.MapData;
 using System.Windows.Media.Animation;
@@ -115,7 +114,7 @@ namespace Welralix.Cayra.Layout
                 // wider radius around a positioned parent, or around the origin if it has none.
                 if (item.IsCenterNull)
                 {
-                    CheckNodeCenter(item.Data, GetPartentCenter(item.Data), checkedNodes, true);
+                    CheckNodeCenter(item.Data, GetParentCenter(item.Data), checkedNodes, true);
                 }
             }
 		}
@@ -154,7 +153,7 @@ namespace Welralix.Cayra.Layout
             }
         }
         
-        private Point GetPartentCenter(NodesRow nodesRow)
+        private Point GetParentCenter(NodesRow nodesRow)
         {
             foreach (NodesRow parent in nodesRow.Parents())
             {
@@ -331,8 +330,6 @@ namespace Welralix.Cayra.Layout
                 // A deleted row still passed in is not added again.
                 if (!row.IsInTable)
                     continue;
-                Binding binding = new Binding();
-                binding.Source = row;
                 if (!nodes.ContainsKey(row))
                 {
                     Controls.Node panel = new Controls.Node(row);

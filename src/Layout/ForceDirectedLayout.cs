@@ -18,11 +18,11 @@ namespace Welralix.Cayra.Layout
 	{
 		public delegate void ProcessLinkDelegate(ILayoutItem from, ILayoutItem to);
 
-		private const int explisity = 60;
+		private const int settleThreshold = 60;
 
 		private Map map;
 		private WindowMain window;
-		private List<LayouLink> links = new List<LayouLink>();
+		private List<LayoutLink> links = new List<LayoutLink>();
 		private readonly TimeSpan timeSpan = TimeSpan.FromSeconds(0.5);
 		private Dictionary<MapData.NodesRow, ForcedLayoutItem> nodes = new Dictionary<MapData.NodesRow, ForcedLayoutItem>();
 
@@ -95,7 +95,7 @@ namespace Welralix.Cayra.Layout
 			foreach (var link in window.DataManager.DiagramLinks)
 			{
 				if (nodes.ContainsKey(link.NodesRowByFromLinks) && nodes.ContainsKey(link.NodesRowByToLinks))
-					links.Add(new LayouLink(link.NodesRowByFromLinks, link.NodesRowByToLinks));
+					links.Add(new LayoutLink(link.NodesRowByFromLinks, link.NodesRowByToLinks));
                 else
                     outerlinks.Add(link);
 			}
@@ -195,11 +195,11 @@ namespace Welralix.Cayra.Layout
 				// gets 15 extra steps, then 15 more in every case, before crossing reduction and
 				// final primary passes.
 				int count = 100;
-				IGraphDescriptor descriptorPrimary = new GDB2();
-				IGraphDescriptor descriptor2 = new GDB1();
+				IGraphDescriptor descriptorPrimary = new PrimaryGraphDescriptor();
+				IGraphDescriptor descriptorSecondary = new SecondaryGraphDescriptor();
 				if (!UpdatePosition(count, descriptorPrimary))
-					UpdatePosition(15, descriptor2);
-				UpdatePosition(15, descriptor2);
+					UpdatePosition(15, descriptorSecondary);
+				UpdatePosition(15, descriptorSecondary);
 				if (!light)
 				{
                     ReduceLinksCrossing();
@@ -217,25 +217,25 @@ namespace Welralix.Cayra.Layout
             // For each node but the pinned one, tries 10 random positions within 300 in each axis
             // and moves toward the one with fewest crossings, capped at 300 per axis by
             // ChangeNodeCenter.
-            foreach (MapData.NodesRow cursivenode in nodes.Keys)
+            foreach (MapData.NodesRow currentNode in nodes.Keys)
 			{
-                Point center = nodes[cursivenode].GetCenter();
-                Point bestPostion = center;
-                int bestCrossings = CountCrossings(bestPostion, cursivenode);
+                Point center = nodes[currentNode].GetCenter();
+                Point bestPosition = center;
+                int bestCrossings = CountCrossings(bestPosition, currentNode);
 
                 for (int i = 0; i < 10; i++)
 				{
 					Point point = new Point(center.X + (LayoutUtils.Random.NextDouble()*600 - 300), center.Y + (LayoutUtils.Random.NextDouble()*600 - 300));
-					int crossings = CountCrossings(point, cursivenode);
+					int crossings = CountCrossings(point, currentNode);
 					if (crossings < bestCrossings)
 					{
 						bestCrossings = crossings;
-						bestPostion = point;
+						bestPosition = point;
 					}
 				}
-				if (bestPostion != center && !IsFixed(cursivenode))
+				if (bestPosition != center && !IsFixed(currentNode))
 				{
-                    ChangeNodeCenter(nodes[cursivenode], bestPostion.X - center.X, bestPostion.Y - center.Y, 300);
+                    ChangeNodeCenter(nodes[currentNode], bestPosition.X - center.X, bestPosition.Y - center.Y, 300);
 				}
 			}
 		}
@@ -328,7 +328,7 @@ namespace Welralix.Cayra.Layout
 			{
 				if (!IsFixed(item.Data))
 				{
-					Point mainForce = ChageMassPotential(descriptor, item, nodesArray);
+					Point mainForce = ChargeMassPotential(descriptor, item, nodesArray);
 					ChangeNodeCenter(item, mainForce.X, mainForce.Y, 15);
 					total += Math.Abs(mainForce.X) + Math.Abs(mainForce.Y);
 				}
@@ -341,7 +341,7 @@ namespace Welralix.Cayra.Layout
 				ChangeNodeCenter(item, item.ForceX, item.ForceY, 15);
 			}
 			// Returns true while movement is still large: with 10 nodes, total must exceed 600.
-			return total > explisity * nodes.Count;
+			return total > settleThreshold * nodes.Count;
 		}
 
 		private void SetNodesForce(ForcedLayoutItem[] nodesList, double desiredLinkLength, double linkStiffness)
@@ -352,7 +352,7 @@ namespace Welralix.Cayra.Layout
 				node.ForceY = 0;
 			}
 
-		    foreach (LayouLink link in links)
+		    foreach (LayoutLink link in links)
 		    {
 		        Point distance = GetNodeDistance(nodes[link.From], nodes[link.To]);
                 link.Distance = distance;
@@ -393,7 +393,7 @@ namespace Welralix.Cayra.Layout
 			return true;
 		}
 
-		private Point ChageMassPotential(IGraphDescriptor descriptor, ForcedLayoutItem fromNode,
+		private Point ChargeMassPotential(IGraphDescriptor descriptor, ForcedLayoutItem fromNode,
 										  ForcedLayoutItem[] nodesArray)
 		{
 			Point center = fromNode.GetCenter();

@@ -308,7 +308,7 @@ namespace Welralix.Cayra.Layout
                 bind = new Binding("Margin");
                 bind.Source = toViewNode.Element;
                 link.SetBinding(Link.ToThicknessProperty, bind);
-                link.DrowArrow();
+                link.DrawArrow();
                 haveToViewLinks.Add(link.Data);
             }
             //удаление ненужных линков

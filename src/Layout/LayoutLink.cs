@@ -3,7 +3,7 @@ using static Welralix.Cayra.Model.MapData;
 
 namespace Welralix.Cayra.Layout
 {
-	internal class LayouLink
+	internal class LayoutLink
 	{
 		public readonly NodesRow From;
 		public readonly NodesRow To;
@@ -12,7 +12,7 @@ namespace Welralix.Cayra.Layout
 		/// </summary>
 		public Point Distance;
 
-		public LayouLink(NodesRow from, NodesRow to)
+		public LayoutLink(NodesRow from, NodesRow to)
 		{
 			From = from;
 			To = to;

@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace Welralix.Cayra.Layout
 {
-    public class GDB1 : GraphDescriptorBase
+    public class SecondaryGraphDescriptor : GraphDescriptorBase
     {
         #region GraphDescriptorBase Members
         public override double GetNodeCharge()
