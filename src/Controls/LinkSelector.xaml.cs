@@ -154,7 +154,7 @@ namespace Welralix.Cayra.Controls
 			linkLine.Text = "";
 		}
 
-		private void ExisitingType_MouseDown(object sender, MouseButtonEventArgs e)
+		private void ExistingType_MouseDown(object sender, MouseButtonEventArgs e)
 		{
 			window_MouseLeftButtonDown(sender, e);
 		}
@@ -310,10 +310,10 @@ namespace Welralix.Cayra.Controls
 				if (srcNode != null)
 				{
 					Thickness m = lastTarget.Margin;
-					Size iS = new Size(lastTarget.ActualWidth, lastTarget.ActualHeight);
+					Size size = new Size(lastTarget.ActualWidth, lastTarget.ActualHeight);
 					// Starts at the node's centre: with Margin (100,50) and size 80x20 the point
 					// is (140,60).
-					linkLine.From = new Point(m.Left + iS.Width / 2, m.Top + iS.Height / 2);
+					linkLine.From = new Point(m.Left + size.Width / 2, m.Top + size.Height / 2);
 					linkLine.To = linkLine.From;
 					linkLine.Visibility = Visibility.Visible;
 					window.ItemsCanvas.IsLinking = true;
@@ -357,11 +357,11 @@ namespace Welralix.Cayra.Controls
 		{
 			Point pos = Mouse.PrimaryDevice.GetPosition(window.ItemsCanvas);
 			FrameworkElement el = window.ItemsCanvas.InputHitTest(pos) as FrameworkElement;
-			IInputElement selMemuPos = this.InputHitTest(Mouse.PrimaryDevice.GetPosition(this));
+			IInputElement selectorElement = this.InputHitTest(Mouse.PrimaryDevice.GetPosition(this));
 
 			// The timer keeps ticking once a second until the mouse is over neither a node nor the
 			// selector.
-			if (GetNodesRowDataContext(el) == null && selMemuPos == null)
+			if (GetNodesRowDataContext(el) == null && selectorElement == null)
 			{
 				leaveTimer.Stop();
 				HideSelector();

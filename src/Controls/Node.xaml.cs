@@ -403,7 +403,7 @@ namespace Welralix.Cayra.Controls
             c.Remove(data);
                         
             foreach (NodesRow n in c)
-                if (CanBeHide(n))
+                if (CanBeHidden(n))
                     children.Add(n);
 
             window.DataManager.HideDiagramNodes(children);
@@ -441,7 +441,7 @@ namespace Welralix.Cayra.Controls
             }
         }
 
-        private bool CanBeHide(NodesRow node)
+        private bool CanBeHidden(NodesRow node)
         {
             ILayout layout = window.ItemsCanvas.Layout;
             if (layout.GetItemByData(node) == null)

@@ -235,9 +235,9 @@ namespace Welralix.Cayra.Controls
 			DisplayColor(group.NodeStyle.FillColor, FillColor, EmptyFillColor);
 			DisplayFontColor(group.NodeStyle.TextColor, TextColor, EmptyTextColor);
 			if (group.HasImage)
-				ImageButton.Content = "Remove image";
+				ImageButton.Content = ImageButtonText.Remove;
 			else
-				ImageButton.Content = "Set image...";
+				ImageButton.Content = ImageButtonText.Set;
 			// Name, note and image apply only to one node, so they are disabled for several.
 			EnableSingleNodeEdits(group.Count == 1);
 		}
@@ -606,15 +606,15 @@ namespace Welralix.Cayra.Controls
 		}
 
 		/// <summary>
-		/// The action is chosen from the button text, so these strings must match the ones set in
-		/// UpdateNodeGroup.
+		/// The action is chosen from the button text, which UpdateNodeGroup sets from the same
+		/// ImageButtonText constants.
 		/// </summary>
 		private void ImageButton_Click(object sender, RoutedEventArgs e)
 		{
 			var btn = (Button) sender;
 			var node = ((NodesGroup) DataContext).First;
 			if (node == null) return;
-			if (btn.Content.ToString() == "Set image...")
+			if (btn.Content.ToString() == ImageButtonText.Set)
 			{
 				var dlg = new Windows.OpenFileDialog();
 				dlg.Filter = ImageTools.GetImageExtensionFilter();
@@ -639,7 +639,7 @@ namespace Welralix.Cayra.Controls
 				}
 				btn.Focus();
 			}
-			else if (btn.Content.ToString() == "Remove image")
+			else if (btn.Content.ToString() == ImageButtonText.Remove)
 			{
 				var map = MapManager.CurrentMap;
 				map.Begin(Change.NodeEdit);

@@ -19,14 +19,13 @@ namespace Welralix.Cayra.Controls
         private const string newParamName = "New name";
         public static readonly string HLink = "HLink";
         public static readonly string Weight = "Weight";
-        private const int index = 0;
         private ParametersList pList;
         private readonly List<IParam> systemParams;
         /// <summary>
         /// Names in this list never get a row and are never offered as suggestions, so they can
         /// only be changed from elsewhere.
         /// </summary>
-        private readonly List<string> hiddenParams = new List<string> { "PositionX", "PositionY", LayoutPanel.LayoutParamName, LayoutPanel.OffsetParamName };
+        private readonly List<string> hiddenParams = new List<string> { FixedLayoutItem.posParamX, FixedLayoutItem.posParamY, LayoutPanel.LayoutParamName, LayoutPanel.OffsetParamName };
 
         /// <summary>
         /// Holds the controls currently highlighted by ErrorSignal; the first one also carries the
@@ -78,12 +77,12 @@ namespace Welralix.Cayra.Controls
             systemParams.Add(ParametersList.CreateParameter(HLink, ParamType.Text));
         }
 
-        private static void AddParamTypeItem(ComboBox NewParamType, ParamType paramType)
+        private static void AddParamTypeItem(ComboBox comboBox, ParamType paramType)
         {
             var item = new ComboBoxItem();
             item.Content = paramType.ToString();
             item.DataContext = paramType;
-            NewParamType.Items.Add(item);
+            comboBox.Items.Add(item);
         }
 
         /// <summary>
@@ -94,7 +93,6 @@ namespace Welralix.Cayra.Controls
         private void UpdateExistingParams()
         {
             List<IParam> paramList = new List<IParam>();
-            paramList.Clear();
             paramList.AddRange(systemParams);
             
             foreach (NodesRow node in MapManager.CurrentMap.GetResultSetByFilter(null).Nodes)
@@ -122,7 +120,7 @@ namespace Welralix.Cayra.Controls
                 int row = InsertRowToEnd(PList);
                 InitParamName(row, 0, param);
                 InitParamEdit(row, 1, param);
-                InitRaramRemoveBtn(row, 2, param);
+                InitParamRemoveBtn(row, 2, param);
                 InitParamVisible(row, 3, param);
             }
         }
@@ -174,12 +172,12 @@ namespace Welralix.Cayra.Controls
 
         private void InitParamName(int row, int column, IParam param)
         {
-            var now = new TextBox();
-            now.Text = param.Name;
-            now.DataContext = param;
-            now.LostFocus += ParamNameLostFocus;
-            now.KeyUp += ParameNameKeyUp;
-            AddItemToGrid(now, PList, row, column);
+            var nameBox = new TextBox();
+            nameBox.Text = param.Name;
+            nameBox.DataContext = param;
+            nameBox.LostFocus += ParamNameLostFocus;
+            nameBox.KeyUp += ParamNameKeyUp;
+            AddItemToGrid(nameBox, PList, row, column);
         }
 
 
@@ -188,7 +186,7 @@ namespace Welralix.Cayra.Controls
             ChangeParamName(sender as TextBox);
         }
 
-        private void ParameNameKeyUp(object sender, KeyEventArgs e)
+        private void ParamNameKeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return)
             {
@@ -240,12 +238,12 @@ namespace Welralix.Cayra.Controls
         /// </summary>
         private void InitParamEdit(int row, int column, IParam param)
         {
-            FrameworkElement now;
-            if (param is BooleanParam) now = CreateCheckBox(param);
-            else if (param is DateParam) now = CreateDatePicker(param); 
-            else now = CreateTextBox(param);
-            now.DataContext = param;
-            AddItemToGrid(now, PList, row, column);
+            FrameworkElement editor;
+            if (param is BooleanParam) editor = CreateCheckBox(param);
+            else if (param is DateParam) editor = CreateDatePicker(param); 
+            else editor = CreateTextBox(param);
+            editor.DataContext = param;
+            AddItemToGrid(editor, PList, row, column);
         }
 
         private TextBox CreateTextBox(IParam param)
@@ -354,7 +352,7 @@ namespace Welralix.Cayra.Controls
             datePicker.Value = (DateTime)((IParam)datePicker.DataContext).Value;
         }
 
-        private void InitRaramRemoveBtn(int row, int column, IParam param)
+        private void InitParamRemoveBtn(int row, int column, IParam param)
         {
             var btn = new Button();
             btn.Click += RemoveParamClick;
@@ -418,14 +416,14 @@ namespace Welralix.Cayra.Controls
         /// </summary>
         private bool AddParam()
         {
-            FrameworkElement now = (FrameworkElement)NewParamType.SelectedItem;
+            FrameworkElement typeItem = (FrameworkElement)NewParamType.SelectedItem;
             NewParamName.Text = NewParamName.Text.Trim();
 
             if (!CheckNewParameterData()) return false;
 
             // A null result from AddParameter means the parameter was not added; the editor is
             // then left as it is and false is returned.
-            IParam param = pList.AddParameter(NewParamName.Text, (ParamType)now.DataContext);
+            IParam param = pList.AddParameter(NewParamName.Text, (ParamType)typeItem.DataContext);
             if (param != null)
             {
                 OnChange(ListChange.Added, param);
@@ -443,10 +441,10 @@ namespace Welralix.Cayra.Controls
         {
             if (pList.GetParamByName(name) != null)
             {
-                foreach (FrameworkElement now2 in PList.Children)
-                    if (now2 is TextBox && ((TextBox)now2).Text == name)
+                foreach (FrameworkElement child in PList.Children)
+                    if (child is TextBox && ((TextBox)child).Text == name)
                     {
-                        ErrorSignal("Parameter with such name already exists", elem, now2 as Control);
+                        ErrorSignal("Parameter with such name already exists", elem, child as Control);
                         return false;
                     }
                 ErrorSignal("Parameter with such name already exists", elem);
@@ -457,19 +455,19 @@ namespace Welralix.Cayra.Controls
 
         private bool CheckNewParameterData()
         {
-            FrameworkElement now = (FrameworkElement)NewParamType.SelectedItem;
+            FrameworkElement typeItem = (FrameworkElement)NewParamType.SelectedItem;
             if (string.IsNullOrEmpty(NewParamName.Text))
             {
                 ErrorSignal("Enter new parameter name", NewParamName);
                 return false;
             }
             else if (!CheckParameterName(NewParamName.Text, NewParamName)) return false;
-            else if (now == null || !(now.DataContext is ParamType))
+            else if (typeItem == null || !(typeItem.DataContext is ParamType))
             {
                 ErrorSignal("Select new parameter type", NewParamType);
                 return false;
             }
-            else if (NewParamName.Text == HLink && (ParamType)now.DataContext != ParamType.Text)
+            else if (NewParamName.Text == HLink && (ParamType)typeItem.DataContext != ParamType.Text)
             {
                 ErrorSignal("Hyperlink parameter must have a text type", NewParamType);
                 return false;

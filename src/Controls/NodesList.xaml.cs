@@ -99,7 +99,7 @@ namespace Welralix.Cayra.Controls
         /// Plain Up/Down only moves through the list without jumping; Shift+arrow extends the
         /// selection and navigates at once. Suspend is lifted on key up.
         /// </summary>
-        private void List_PKeyDown(object sender, KeyEventArgs e)
+        private void List_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if ((e.Key == Key.Up) || (e.Key == Key.Down))
             {
@@ -182,7 +182,7 @@ namespace Welralix.Cayra.Controls
 
             }
 
-            Brush highlighBrush = SystemColors.HighlightBrush;
+            Brush highlightBrush = SystemColors.HighlightBrush;
             
             highlightedItems.Clear();
             foreach (object o in List.Items)
@@ -194,7 +194,7 @@ namespace Welralix.Cayra.Controls
                 {
                     if (List.SelectedItems.Contains(o))
                     {
-                        container.Background = highlighBrush;
+                        container.Background = highlightBrush;
                         highlightedItems.Add(container);
                     }
                     else
