@@ -1126,7 +1126,7 @@ namespace Welralix.Cayra
 
 			contextMenuSource = source;
 
-			foreach ( FrameworkElement item in ContextMenu.Items )
+			foreach ( FrameworkElement item in DiagramContextMenu.Items )
 				item.Visibility = Visibility.Collapsed;
 
 			Map map = MapManager.CurrentMap;
@@ -1242,14 +1242,14 @@ namespace Welralix.Cayra
 			if ( contextMenuSource != null && contextMenuSource.DataContext is MapData.NodesRow )
 			{
 				MapUtils.DeleteNode( ( (MapData.NodesRow) contextMenuSource.DataContext ).Id );
-				ItemsCanvas.FocusItem( (MapData.NodesRow) null );
+				ItemsCanvas.FocusItem( null );
 			}
 		}
 
 		private void DeleteSelNodes_Click( object sender, RoutedEventArgs e )
 		{
 			MapUtils.DeleteCurrentSelection();
-			ItemsCanvas.FocusItem( (MapData.NodesRow) null );
+			ItemsCanvas.FocusItem( null );
 		}
 
 		private void DeleteBranch_Click( object sender, RoutedEventArgs e )

@@ -114,8 +114,7 @@ namespace Welralix.Cayra.Data
         public void SaveDiagramListState()
         {
             // Copies the current items so later changes to DiagramList do not alter the snapshot.
-            List<NodesRow> l = new List<NodesRow>(DiagramList);
-            SavedDiagramList = new ObservableCollection<NodesRow>(l);
+            SavedDiagramList = new ObservableCollection<NodesRow>(DiagramList);
         }
         public void RestoreDiagramListState()
         {
