@@ -16,7 +16,7 @@ namespace Welralix.Cayra.Layout
 
 	/// <summary>
 	/// Provides spring forces between connected nodes, charges and fields for the Diagram.
-	/// <see cref="ForceDirection"/>
+	/// <see cref="ForceDirectedLayout"/>
 	/// </summary>
 	public interface IGraphDescriptor
 	{

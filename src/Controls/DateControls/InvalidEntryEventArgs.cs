@@ -5,7 +5,7 @@ namespace Welralix.Cayra.Controls.DateControls
 {
 	/// <summary>
 	/// Provides information about an attempt to parse an invalid date entry
-	/// using the <see cref="MonthCalendarDate"/>.
+	/// using the <see cref="DatePicker"/>.
 	/// </summary>
 	public class InvalidEntryEventArgs : RoutedEventArgs
 	{
